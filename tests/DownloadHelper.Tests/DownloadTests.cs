@@ -17,9 +17,9 @@ namespace DownloadHelper.Tests
         static readonly string Root = Directory.CreateTempSubdirectory().FullName;
         static readonly int Secured = Serve("user", "secret"), Open = Serve();
         // The log file that src/Program.cs names under the temp path; its folder must exist before a run.
-        static readonly string LogFile = Path.Combine(Regex.Match(
+        static readonly string LogFile = Path.Combine(Path.GetTempPath(), Regex.Match(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../src/Program.cs")),
-            "GetTempPath\\(\\), \"([^\"]+)\", \"([^\"]+)\"").Groups.Values.Skip(1).Select(g => g.Value).Prepend(Path.GetTempPath()).ToArray());
+            "GetTempPath\\(\\), \"([^\"]+)\"").Groups[1].Value, "dwhelper.txt");
 
         static int FreePort()
         {
@@ -44,11 +44,12 @@ namespace DownloadHelper.Tests
             }
         }
 
-        static int Download(out string log, string password, string authorizationType, string downloadType, int port, string name, string username = "user")
+        static int Download(out string log, string password, string authorizationType, string downloadType, int port, string name)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(LogFile));
+            Directory.CreateDirectory(Path.Combine(Root, "out"));
             string before = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
-            string[] args = { username, password, authorizationType, downloadType, "http://127.0.0.1:" + port + "/" + name, Path.Combine(Root, "out", name) };
+            string[] args = { "user", password, authorizationType, downloadType, "http://127.0.0.1:" + port + "/" + name, Path.Combine(Root, "out", name) };
             int exit = (int)typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { args });
             log = File.ReadAllText(LogFile).Substring(before.Length);
             return exit;
@@ -72,7 +73,6 @@ namespace DownloadHelper.Tests
         public void TextIsSavedAsUtf8WithALineBreakForEachAuthorizationType(string authorizationType, bool secured)
         {
             string name = "tool" + authorizationType + ".nc";
-            Directory.CreateDirectory(Path.Combine(Root, "out"));
             File.WriteAllText(Path.Combine(Root, name), "G01 X10 Ø");
 
             Assert.Equal(0, Download(out _, "secret", authorizationType, "NC", secured ? Secured : Open, name));
@@ -83,7 +83,6 @@ namespace DownloadHelper.Tests
         public void FailuresGiveTheHttpStatusOrMinusOne()
         {
             File.WriteAllText(Path.Combine(Root, "fail.nc"), "G00");
-            Directory.CreateDirectory(Path.Combine(Root, "out"));
 
             Assert.Equal(401, Download(out string log, "wrong", "1", "NC", Secured, "fail.nc"));
             Assert.Contains("ErrorResponse: ", log);
@@ -98,8 +97,8 @@ namespace DownloadHelper.Tests
             File.WriteAllText(Path.Combine(Root, "log.nc"), "G00");
             string password = "p" + Guid.NewGuid().ToString("N");
 
-            Assert.Equal(0, Download(out string log, password, "1", "GRAPHIC", Open, "log.nc", "logger"));
-            Assert.Contains("Username: logger", log);
+            Assert.Equal(0, Download(out string log, password, "1", "GRAPHIC", Open, "log.nc"));
+            Assert.Contains("Username: user", log);
             Assert.EndsWith("Response OK" + Environment.NewLine, log);
             Assert.DoesNotContain(password, File.ReadAllText(LogFile));
         }
