@@ -65,7 +65,7 @@ namespace DownloadHelper
                         // UTF-8 text and written back with a trailing line break.
                         byte[] data = webClient.DownloadData(uri);
                         string fileDir = Path.GetDirectoryName(filePath);
-                        if (!Directory.Exists(fileDir))
+                        if (fileDir != "" && !Directory.Exists(fileDir))
                         {
                             Directory.CreateDirectory(fileDir);
                         }
@@ -96,13 +96,17 @@ namespace DownloadHelper
                         string passwordb64 = Base64Encode(password);
                         httpWebRequest.Headers.Add(HttpRequestHeader.Authorization, string.Format("ZWS {0}:{1}", usernameb64, passwordb64));
                     }
-                    using (StreamWriter file = new StreamWriter(filePath))
                     using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                     using (Stream stream = httpResponse.GetResponseStream())
                     using (StreamReader streamReader = new StreamReader(stream, Encoding.UTF8))
                     {
                         string result = streamReader.ReadToEnd();
-                        file.WriteLine(result);
+                        // Opened only once the whole response is read, so a failed download leaves
+                        // an existing file as it was.
+                        using (StreamWriter file = new StreamWriter(filePath))
+                        {
+                            file.WriteLine(result);
+                        }
                     }
                     httpWebRequest = null;
                 }

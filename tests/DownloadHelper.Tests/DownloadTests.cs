@@ -86,8 +86,11 @@ namespace DownloadHelper.Tests
 
             Assert.Equal(401, Download(out string log, "wrong", "1", "NC", Secured, "fail.nc"));
             Assert.Contains("ErrorResponse: ", log);
-            // Type 0 sends no Authorization header, so a server that asks for one refuses it.
+            // Type 0 sends no Authorization header, so a server that asks for one refuses it, and
+            // the file already at the target stays as it was.
+            File.WriteAllText(Path.Combine(Root, "out", "fail.nc"), "G01");
             Assert.Equal(401, Download(out _, "secret", "0", "NC", Secured, "fail.nc"));
+            Assert.Equal("G01", File.ReadAllText(Path.Combine(Root, "out", "fail.nc")));
             Assert.Equal(-1, Download(out _, "secret", "1", "NC", FreePort(), "fail.nc"));
         }
 
